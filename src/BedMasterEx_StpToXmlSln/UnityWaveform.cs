@@ -225,7 +225,7 @@ namespace StpToXml
             public DateTime[] vitalsTime;
             public byte[] parId;
             public ArrayList[] ParArray;
-            public List<UnityAlarmObject> AlarmArray;
+            public List<AlarmObject> AlarmArray;
             public string[] Uom;
         }
         #endregion
@@ -1579,7 +1579,7 @@ namespace StpToXml
             Channels.parId = new byte[numChannels];
             Channels.ParArray = new ArrayList[RT_O2];
             Channels.Uom = new string[numChannels];
-            Channels.AlarmArray = new List<UnityAlarmObject>();
+            Channels.AlarmArray = new List<AlarmObject>();
 
             for (int i = 0; i < numChannels; i++)
             {
@@ -2801,7 +2801,7 @@ namespace StpToXml
                             ms1.Position = 0;
 
                             System.Runtime.Serialization.Formatters.Binary.BinaryFormatter bf = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
-                            UnityAlarmObject uao = (UnityAlarmObject)bf.Deserialize(ms1);
+                            AlarmObject uao = (AlarmObject)bf.Deserialize(ms1);
                             this.Channels.AlarmArray.Add(uao);
                         }
                         else

@@ -961,7 +961,7 @@ namespace StpToXml
                                 }
                                 else
                                 {
-                                    if (idx != 0) streamWriter.Write(",\r\n");
+                                    if (idx != StartSegment) streamWriter.Write(",\r\n");
 
                                     string data = wave.ToXml(idx, offset);
 
@@ -1092,7 +1092,7 @@ namespace StpToXml
                 {
                     if (IsJSON)
                     {
-                        streamWriter.Write(",\r\n  }\r\n}");
+                        streamWriter.Write("\r\n  }\r\n}");
                     }
                     else
                     {
@@ -1353,7 +1353,7 @@ namespace StpToXml
                     }
                     fileExt = fileExt.Substring(0, fileExt.Length - 1);
 
-                    bed = fileExt.Split('_')[0];
+                    bed = fileExt.Split('_')[1];
                 }
                 catch (Exception)
                 {
@@ -1371,7 +1371,7 @@ namespace StpToXml
                     }
                     fileExt = fileExt.Substring(0, fileExt.Length - 1);
 
-                    unit = fileExt.Split('_')[1];
+                    unit = fileExt.Split('_')[0];
                 }
                 catch (Exception)
                 {

@@ -17,6 +17,7 @@ namespace StpToXml
         public int AlarmAudioLevel;
         public int AlarmStart;
         public int AlarmDuration;
+        public int CurrentTime;
         public DateTime LastUpdate;
 
          public AlarmObject()
@@ -28,6 +29,7 @@ namespace StpToXml
             AlarmAudioLevel = -1;
             AlarmStart = -1;
             AlarmDuration = -1;
+            CurrentTime = -1;
             LastUpdate = DateTime.MinValue;
         }
     }
