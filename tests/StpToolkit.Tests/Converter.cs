@@ -1,0 +1,57 @@
+using System;
+using System.IO;
+using System.Reflection;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace StpToolkit.Tests
+{
+    // Drives StpFileConverter's own static methods in-process, as Main does before its progress loop.
+    static class Converter
+    {
+        static readonly Type T = typeof(StpToXml.Waveform).Assembly.GetType("StpToXml.StpFileConverter");
+
+        public static object Call(string name, params object[] args)
+        {
+            return T.GetMethod(name, BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static).Invoke(null, args);
+        }
+
+        public static object Get(string field)
+        {
+            return T.GetField(field, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+        }
+
+        public static void Load(params string[] args)
+        {
+            Call("InitVariables");
+            Call("LoadArguments", (object)args);
+        }
+
+        // Converts one file as Main does; returns the output file's path and what the run printed.
+        public static string Run(out string console, params string[] args)
+        {
+            TextWriter old = Console.Out;
+            StringWriter sw = new StringWriter();
+            Console.SetOut(sw);
+            try
+            {
+                Load(args);
+                string output = (string)Get("OutputFile");
+                Call("ProcessingThread", Get("InputStpFile"), output);
+                return output;
+            }
+            finally
+            {
+                Console.SetOut(old);
+                console = sw.ToString();
+            }
+        }
+
+        public static string Run(params string[] args)
+        {
+            string console;
+            return Run(out console, args);
+        }
+    }
+}
