@@ -193,7 +193,7 @@ namespace StpToolkit.Tests
             public UnityParCodes.EmeParCode Code;
             public int Channel;
             public float Value;
-            public short Lo = -32768, Hi = -32768;
+            public short Lo = -1, Hi = -32768;
             public int Status;
             public int Time;
         }
