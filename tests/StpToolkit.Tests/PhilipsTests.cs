@@ -140,7 +140,8 @@ namespace StpToolkit.Tests
                     StpFiles.Ix(w, ViridiaObjectTypes.iC_SEGMENT, Encoding.UTF8.GetBytes(physio));
                     StpFiles.Ix(w, ViridiaObjectTypes.iC_ALARMINFO, StpFiles.Serialize(new System.Collections.ArrayList { StpFiles.Vpd(E.CVP_PAR, 9, T0) }));
                     StpFiles.IxVideo(w, T0, new byte[300]);
-                }));
+                }),
+                StpFiles.Bytes(w => StpFiles.Ix(w, ViridiaObjectTypes.iC_VITTIM, StpFiles.Serialize(new System.Collections.ArrayList { StpFiles.Vpd(E.NullParCode, 0, T0 + 1), StpFiles.Vpd(E.HR_PAR, 62, T0 + 1) }))));
         }
 
         [Fact]
