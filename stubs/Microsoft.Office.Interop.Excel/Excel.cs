@@ -22,10 +22,9 @@ namespace Microsoft.Office.Interop.Excel
     {
         internal _Worksheet Active;
 
-        public _Worksheet Add(object template)
+        public void Add(object template)
         {
             Active = new _Worksheet(new XLWorkbook());
-            return Active;
         }
     }
 

@@ -83,7 +83,7 @@ namespace StpToolkit.Tests
         }
 
         [Fact]
-        public void NetSendsEachSegmentFramedToTheListener()
+        public async Task NetSendsEachSegmentFramedToTheListener()
         {
             string file = PhilipsTests.ViridiaFile(StpFiles.TempDir());
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
@@ -95,10 +95,10 @@ namespace StpToolkit.Tests
                     return r.ReadToEnd();
             });
             Converter.Run(file, "-p", "-net", "127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port.ToString());
-            Assert.True(received.Wait(10000));
+            string text = await received.WaitAsync(TimeSpan.FromSeconds(10));
             listener.Stop();
 
-            string[] messages = received.Result.Split("<?xml", StringSplitOptions.RemoveEmptyEntries);
+            string[] messages = text.Split("<?xml", StringSplitOptions.RemoveEmptyEntries);
             Assert.Equal(3, messages.Length);
             XDocument[] docs = messages.Select(m => XDocument.Parse("<?xml" + m)).ToArray();
             Assert.All(docs, d => Assert.Single(d.Root.Elements("Segment")));
@@ -123,7 +123,7 @@ namespace StpToolkit.Tests
             XDocument bare = XDocument.Load(Converter.Run(file, "-p", "-xp", "-xw", "-xalrm", "-blnk"));
             Assert.Null(bare.Root.Element("FileInfo").Element("Unit"));
             seg = bare.Root.Element("Segment");
-            Assert.Empty(seg.Elements().Where(e => e.Name != "ImportedData"));
+            Assert.Equal(new[] { "ImportedData" }, seg.Elements().Select(e => e.Name.LocalName).Distinct());
             Assert.Empty(seg.Element("ImportedData").Elements());
         }
 
