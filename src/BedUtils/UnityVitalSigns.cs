@@ -60,14 +60,11 @@ namespace BedUtils
             { Code.AA_EXP, "AA" }, { Code.AA_INSP, "AA" }
         };
 
-        public string Bed;
-        public bool IsCarescape;
         public int TTX;
 
+        // Neither the bed nor the Carescape flag changes how a packet reads.
         public UnityVitalSigns(string bed, bool isCarescape)
         {
-            Bed = bed;
-            IsCarescape = isCarescape;
         }
 
         // The packet at the reader's position, or null (reader left anywhere) where none starts.

@@ -75,7 +75,8 @@ namespace SqlServerStandIn
                                 Send(stream, LoginReply());
                                 break;
                             case SqlBatch:
-                                Send(stream, Execute(db, Encoding.Unicode.GetString(message, SkipHeaders(message), message.Length - SkipHeaders(message)), null, false));
+                                int start = SkipHeaders(message);
+                                Send(stream, Execute(db, Encoding.Unicode.GetString(message, start, message.Length - start), null, false));
                                 break;
                             case Rpc:
                                 Dictionary<string, object> parameters;

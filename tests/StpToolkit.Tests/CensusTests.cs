@@ -19,20 +19,12 @@ namespace StpToolkit.Tests
         // Runs the census as Main does; returns what it printed.
         static string Census(params string[] args)
         {
-            TextWriter old = Console.Out;
-            StringWriter sw = new StringWriter();
-            Console.SetOut(sw);
-            try
+            return Converter.Printed(() =>
             {
                 Converter.Load(new[] { "-census" }.Concat(args).ToArray());
                 Converter.Call("PerformCensus", Converter.Get("CensusPath"), Converter.Get("IsUnity"), Converter.Get("IsCarescape"),
                     Converter.Get("NoSubDir"), Converter.Get("CensusOutputFile"), Converter.Get("PollDatabase"), Converter.Get("IsPiicIX"));
-            }
-            finally
-            {
-                Console.SetOut(old);
-            }
-            return sw.ToString();
+            });
         }
 
         [Fact]

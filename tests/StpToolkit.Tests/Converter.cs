@@ -28,24 +28,34 @@ namespace StpToolkit.Tests
             Call("LoadArguments", (object)args);
         }
 
-        // Converts one file as Main does; returns the output file's path and what the run printed.
-        public static string Run(out string console, params string[] args)
+        // Runs the action with the console captured; returns what it printed.
+        public static string Printed(Action action)
         {
             TextWriter old = Console.Out;
             StringWriter sw = new StringWriter();
             Console.SetOut(sw);
             try
             {
-                Load(args);
-                string output = (string)Get("OutputFile");
-                Call("ProcessingThread", Get("InputStpFile"), output);
-                return output;
+                action();
             }
             finally
             {
                 Console.SetOut(old);
-                console = sw.ToString();
             }
+            return sw.ToString();
+        }
+
+        // Converts one file as Main does; returns the output file's path and what the run printed.
+        public static string Run(out string console, params string[] args)
+        {
+            string output = null;
+            console = Printed(() =>
+            {
+                Load(args);
+                output = (string)Get("OutputFile");
+                Call("ProcessingThread", Get("InputStpFile"), output);
+            });
+            return output;
         }
 
         public static string Run(params string[] args)
