@@ -1061,6 +1061,25 @@ namespace StpToXml
             var parData = (WDeviceData.ViridiaParData)ParArray[0];
             var vParCodes = new WDeviceData.ViridiaParCodes();
 
+            if (!BlankHipa && PollDatabase)
+            {
+                for (var row = 0; row < AllPatients.Rows.Count; row++)
+                {
+                    var eventTime = (int)AllPatients.Rows[row]["EventTime"];
+                    if (Math.Abs(parData.ParTime - eventTime) <= 1)
+                    {
+                        PatName = (string)AllPatients.Rows[row]["PatientName"];
+                        PatID = (string)AllPatients.Rows[row]["PatientID"];
+                        WritePatName = true;
+                        AllPatients.Rows.RemoveAt(row--);
+                    }
+                    else if (parData.ParTime > eventTime)
+                    {
+                        AllPatients.Rows.RemoveAt(row--);
+                    }
+                }
+            }
+
             if (WritePatName)
             {
                 VsWriter.WriteStartElement("", "PatientName", "");

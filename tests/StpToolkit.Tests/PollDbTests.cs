@@ -36,7 +36,7 @@ namespace StpToolkit.Tests
             foreach (string a in new[] { Path.Combine(AppContext.BaseDirectory, "SqlServer.dll"), "14330", Path.Combine(dir, "bedmaster.db"),
                                          Path.Combine(AppContext.BaseDirectory, "BedMaster.sql"), rows })
                 psi.ArgumentList.Add(a);
-            string unity = UnityTests.UnityFile(dir), viridia = PhilipsTests.ViridiaFile(dir);
+            string unity = UnityTests.UnityFile(dir), viridia = PhilipsTests.ViridiaFile(dir), piic = PhilipsTests.PiicFile(dir);
             string[] expected = { "DOE, JANE|MRN-A|" + T0, "ROE, RICK|MRN-B|" + (T0 + 2) };
 
             using (Process server = Process.Start(psi))
@@ -46,6 +46,8 @@ namespace StpToolkit.Tests
                     Assert.Contains("listening", server.StandardOutput.ReadLine());
                     Assert.Equal(expected, Names(Converter.Run(unity, "-polldb")));
                     Assert.Equal(expected, Names(Converter.Run(viridia, "-p", "-polldb")));
+                    // PIIC iX writes the name at the vitals that match the event, within a second
+                    Assert.Equal(new[] { expected[0], "ROE, RICK|MRN-B|" + (T0 + 1) }, Names(Converter.Run(piic, "-pix", "-polldb")));
                 }
                 finally
                 {
