@@ -1921,9 +1921,9 @@ namespace StpToXml
                             w.WriteAttributeString("", "Time", "", adateTime);
                             w.WriteAttributeString("", "TimeUTC", "", unixTime.ToString());
 
-                            if (this.PatList[0].PatientName != string.Empty)
+                            if (!this.BlankHipa && this.PatList[0].PatientName != string.Empty)
                                 w.WriteAttributeString("", "NewPatientName", "", this.PatList[0].PatientName);
-                            if (this.PatList[0].PatientID != string.Empty)
+                            if (!this.BlankHipa && this.PatList[0].PatientID != string.Empty)
                                 w.WriteAttributeString("", "NewPatientID", "", this.PatList[0].PatientID);
                             if (this.PatList[0].AgeCode != "0")
                                 w.WriteAttributeString("", "NewPatientAgeCode", "", this.PatList[0].AgeCode);

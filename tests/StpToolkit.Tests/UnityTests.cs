@@ -132,6 +132,16 @@ namespace StpToolkit.Tests
         }
 
         [Fact]
+        public void BlnkLeavesNoPatientNameOrIdButKeepsTheUpdate()
+        {
+            string xml = File.ReadAllText(Converter.Run(UnityFile(StpFiles.TempDir()), "-blnk"));
+            Assert.DoesNotContain("DOE^JOHN", xml);
+            Assert.DoesNotContain("MRN", xml);
+            XElement update = XDocument.Parse(xml).Root.Elements("Segment").ElementAt(1).Element("PatientUpdate");
+            Assert.Equal((T0 + 6).ToString(), (string)update.Attribute("TimeUTC"));
+        }
+
+        [Fact]
         public void CarescapeFileConvertsWithCs()
         {
             string file = UnityFile(StpFiles.TempDir(), 50);
