@@ -876,7 +876,7 @@ namespace StpToXml
                         string jsonText = Newtonsoft.Json.JsonConvert.SerializeXmlNode(doc, Newtonsoft.Json.Formatting.Indented);
 
                         jsonText = jsonText.Substring(0, jsonText.Length - 9);
-                        jsonText += "},\r\n  ";
+                        jsonText += "},\r\n    \"Segment\": [\r\n";
 
                         streamWriter.Write(jsonText);
                     }
@@ -967,10 +967,7 @@ namespace StpToXml
 
                                     XmlDocument doc = new XmlDocument();
                                     doc.LoadXml(data);
-                                    string jsonText = Newtonsoft.Json.JsonConvert.SerializeXmlNode(doc, Newtonsoft.Json.Formatting.Indented);
-
-                                    jsonText = jsonText.Substring(3, jsonText.Length - 8);
-                                    jsonText += "}";
+                                    string jsonText = Newtonsoft.Json.JsonConvert.SerializeXmlNode(doc.DocumentElement, Newtonsoft.Json.Formatting.Indented, true);
 
                                     streamWriter.Write(jsonText);
                                 }
@@ -1092,7 +1089,7 @@ namespace StpToXml
                 {
                     if (IsJSON)
                     {
-                        streamWriter.Write("\r\n  }\r\n}");
+                        streamWriter.Write("\r\n    ]\r\n  }\r\n}");
                     }
                     else
                     {
@@ -1271,8 +1268,8 @@ namespace StpToXml
                 if (writer != null && saveAsCsv)
                 {
                     writer.WriteLine(
-                        row["FileName"] + "," +
-                        row["PatientName"] + "," +
+                        "\"" + row["FileName"].ToString().Replace("\"", "\"\"") + "\"," +
+                        "\"" + row["PatientName"].ToString().Replace("\"", "\"\"") + "\"," +
                         row["StartDate"] + "," +
                         row["FileLastModified"] + "," +
                         row["Unit"] + "," +

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using ClosedXML.Excel;
+using Microsoft.VisualBasic.FileIO;
 using Xunit;
 
 namespace StpToolkit.Tests
@@ -27,18 +28,32 @@ namespace StpToolkit.Tests
             });
         }
 
+        static string[][] Csv(string path)
+        {
+            using (TextFieldParser parser = new TextFieldParser(path) { TextFieldType = FieldType.Delimited, Delimiters = new[] { "," } })
+                return Enumerable.Range(0, int.MaxValue).TakeWhile(i => !parser.EndOfData).Select(i => parser.ReadFields()).ToArray();
+        }
+
         [Fact]
         public void CensusListsEachFileAndWritesCsvAndText()
         {
             string dir = CensusDir(), csv = Path.Combine(StpFiles.TempDir(), "report.csv");
             string printed = Census(dir, "-o", csv);
             Assert.Contains("Patient ID: MRN1", printed);
-            string[] lines = File.ReadAllLines(csv);
-            Assert.Equal("File,Patient Name,Start Date,Last Modified,Unit,Bed", lines[0]);
+            string[][] rows = Csv(csv);
+            Assert.Equal("File,Patient Name,Start Date,Last Modified,Unit,Bed", string.Join(",", rows[0]));
             string start = DateTimeOffset.FromUnixTimeSeconds(UnityTests.T0).LocalDateTime.ToString();
             Assert.Equal(new[] { "DOE^JOHN," + start, "CCU,BED02", "SICU,BED02" },
-                new[] { lines[1].Split(',')[1] + "," + lines[1].Split(',')[2], string.Join(",", lines[1].Split(',').Skip(4)), string.Join(",", lines[2].Split(',').Skip(4)) });
-            Assert.Equal(3, lines.Length);
+                new[] { string.Join(",", rows[1].Skip(1).Take(2)), string.Join(",", rows[1].Skip(4)), string.Join(",", rows[2].Skip(4)) });
+            Assert.Equal(3, rows.Length);
+
+            // a Philips name is written LAST, FIRST: its comma stays inside the Patient Name column
+            string philips = StpFiles.TempDir();
+            PhilipsTests.ViridiaFile(philips);
+            Census(philips, "-p", "-o", csv);
+            rows = Csv(csv);
+            Assert.Equal(new[] { "Doe, Jane", "ICU", "BED01" }, new[] { rows[1][1], rows[1][4], rows[1][5] });
+            Assert.All(rows, r => Assert.Equal(6, r.Length));
 
             string txt = Path.Combine(StpFiles.TempDir(), "report.txt");
             Census(dir, "-xsubdir", "-o", txt);

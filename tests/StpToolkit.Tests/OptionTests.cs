@@ -36,11 +36,12 @@ namespace StpToolkit.Tests
             {
                 JsonElement root = doc.RootElement.GetProperty("BedMasterEx");
                 Assert.Equal("Philips", root.GetProperty("FileInfo").GetProperty("FamilyType").GetString());
-                Assert.Equal(3, root.EnumerateObject().Count(p => p.Name == "Segment"));
+                Assert.Equal(new[] { "0", "1", "2" }, root.GetProperty("Segment").EnumerateArray().Select(s => s.GetProperty("@N").GetString()));
+                Assert.Equal("80", root.GetProperty("Segment")[2].GetProperty("VitalSigns")[0].GetProperty("VitalSign")[0].GetProperty("Value").GetProperty("#text").GetString());
             }
-            using (JsonDocument doc = JsonDocument.Parse(File.ReadAllText(Converter.Run(file, "-p", "-json", "-s", "1"))))
-                Assert.Equal(new[] { "1", "2" }, doc.RootElement.GetProperty("BedMasterEx").EnumerateObject()
-                    .Where(p => p.Name == "Segment").Select(p => p.Value.GetProperty("@N").GetString()));
+            using (JsonDocument doc = JsonDocument.Parse(File.ReadAllText(Converter.Run(file, "-p", "-json", "-s", "1", "-e", "1"))))
+                Assert.Equal(new[] { "1" }, doc.RootElement.GetProperty("BedMasterEx").GetProperty("Segment").EnumerateArray()
+                    .Select(s => s.GetProperty("@N").GetString()));
         }
 
         [Fact]
