@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using ClosedXML.Excel;
@@ -30,8 +31,11 @@ namespace StpToolkit.Tests
 
         static string[][] Csv(string path)
         {
+            var rows = new List<string[]>();
             using (TextFieldParser parser = new TextFieldParser(path) { TextFieldType = FieldType.Delimited, Delimiters = new[] { "," } })
-                return Enumerable.Range(0, int.MaxValue).TakeWhile(i => !parser.EndOfData).Select(i => parser.ReadFields()).ToArray();
+                while (!parser.EndOfData)
+                    rows.Add(parser.ReadFields());
+            return rows.ToArray();
         }
 
         [Fact]
