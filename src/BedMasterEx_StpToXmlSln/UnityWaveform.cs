@@ -9,6 +9,7 @@ using System.Xml;
 using System.Data.SqlClient;
 using System.Data;
 using System.Configuration;
+using System.Runtime.Serialization;
 
 using BedUtils;
 
@@ -1532,7 +1533,7 @@ namespace StpToXml
                         string[] sTemp = Filename.Split('-');
                         string utcTime = sTemp[sTemp.Length - 1].ToUpper().Replace(".STP", "");
 
-                        SqlConnection sqlc = new SqlConnection(connectionString);
+                        using SqlConnection sqlc = new SqlConnection(connectionString);
                         SqlDataAdapter sqla = new SqlDataAdapter();
                         SqlCommand sqlcmd = new SqlCommand("select top 1 * from wavecycletable where wavecyclestart=@p1", sqlc);
                         sqlcmd.Parameters.Add("@p1", SqlDbType.Int);
@@ -1676,7 +1677,7 @@ namespace StpToXml
             w.WriteEndElement();
             w.WriteEndDocument();
             w.Flush();
-            string str = System.Text.Encoding.ASCII.GetString(ms.ToArray());
+            string str = System.Text.Encoding.UTF8.GetString(ms.ToArray());
             w.Close();
             return str.Replace("</BedMasterEx>", "");
         }
@@ -2258,14 +2259,14 @@ namespace StpToXml
 
                 w.WriteEndDocument();
                 w.Flush();
-                string str = System.Text.Encoding.ASCII.GetString(ms.ToArray());
+                string str = System.Text.Encoding.UTF8.GetString(ms.ToArray());
                 w.Close();
                 return str.Remove(0, 22);
             }
             catch (Exception exc)
             {
                 ConsoleLog(Filename, "ToXml", exc.Message);
-                return exc.Message;
+                return string.Empty;
             }
         }
 
@@ -2773,6 +2774,7 @@ namespace StpToXml
                                 ms1.Position = 0;
 
                                 System.Runtime.Serialization.Formatters.Binary.BinaryFormatter bf = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                                bf.Binder = new BlobBinder();
                                 ArrayList sps = (ArrayList)bf.Deserialize(ms1);
                                 byte[] rawBytes = ms1.ToArray();
 
@@ -2801,6 +2803,7 @@ namespace StpToXml
                             ms1.Position = 0;
 
                             System.Runtime.Serialization.Formatters.Binary.BinaryFormatter bf = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                            bf.Binder = new BlobBinder();
                             AlarmObject uao = (AlarmObject)bf.Deserialize(ms1);
                             this.Channels.AlarmArray.Add(uao);
                         }
@@ -2818,6 +2821,7 @@ namespace StpToXml
                             byte[] buf1 = br.ReadBytes(len);
                             MemoryStream ms1 = new MemoryStream();
                             System.Runtime.Serialization.Formatters.Binary.BinaryFormatter bf = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                            bf.Binder = new BlobBinder();
                             ms1.Write(buf1, 0, buf1.Length);
                             ms1.Seek(0, SeekOrigin.Begin);
                             UnityPidObject pid = (UnityPidObject)bf.Deserialize(ms1);
@@ -2937,7 +2941,7 @@ namespace StpToXml
                             {
                                 if (srt.seq_num < prevSeqNum)
                                 {
-                                    missingPktCount = (srt.seq_num + 255) - prevSeqNum - 1;
+                                    missingPktCount = (srt.seq_num + 256) - prevSeqNum - 1;
                                 }
                                 else
                                 {
@@ -3068,7 +3072,6 @@ namespace StpToXml
                                         if (!missingPkts && ptNameCounter > 0)
                                             WaveAdd240((byte)(swf.marker_rate & 0x0f), swf.par_id, pkt);
                                         numWaves++;
-                                        numWaves++;
                                         break;
                                     }
                                 case RT_RATE_480:
@@ -3192,7 +3195,7 @@ namespace StpToXml
 
                         ftemp = pd.LoHiLimit & 0xffff;
                         ftemp /= 10;
-                        if (ftemp != -3276.8f)
+                        if (ftemp != 3276.8f)
                             hiLimit = string.Format("{0:F1}", ftemp);
                         else
                             hiLimit = string.Empty;
@@ -3214,7 +3217,7 @@ namespace StpToXml
                         loLimit = string.Empty;
 
                     itemp = pd.LoHiLimit & 0xffff;
-                    if (itemp != -32768 && itemp != 32769)
+                    if (itemp != 32768 && itemp != 32769)
                         hiLimit = string.Format("{0}", itemp);
                     else
                         hiLimit = string.Empty;
@@ -3480,5 +3483,17 @@ namespace StpToXml
         #endregion
 
         public int swfDispConfigPktSize = 0x22;
+
+        // The blocks that follow a parameter packet hold only ArrayLists and this program's own data types.
+        private sealed class BlobBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                Type type = Type.GetType(typeName + ", " + assemblyName);
+                if (type != null && (type == typeof(ArrayList) || type.Assembly == typeof(UnityPidObject).Assembly))
+                    return type;
+                throw new SerializationException("Unexpected type in Unity data: " + typeName);
+            }
+        }
     }
 }

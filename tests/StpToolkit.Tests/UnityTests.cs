@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization;
 using System.Xml.Linq;
 using StpToXml;
 using WDeviceData;
@@ -31,12 +32,12 @@ namespace StpToolkit.Tests
             {
                 new StpFiles.URec { Code = C.ECG_HR, Value = 72, Lo = 50, Hi = 120 },
                 new StpFiles.URec { Code = C.ART_S, Channel = 1, Value = 120, Lo = 90, Hi = 160 },
-                new StpFiles.URec { Code = C.ART_D, Channel = 1, Value = 80 },
+                new StpFiles.URec { Code = C.ART_D, Channel = 1, Value = 80, Lo = 60 },
                 new StpFiles.URec { Code = C.SPO2_PCT, Value = 97, Status = 2 << 5, Lo = 90, Hi = 100 },
                 new StpFiles.URec { Code = C.RESP_RATE, Value = 16 },
                 new StpFiles.URec { Code = C.CO2_EXP, Channel = 1, Value = 35 },
                 new StpFiles.URec { Code = C.ECG_1_ST, Value = 1.2f, Time = t - 10 },
-                new StpFiles.URec { Code = C.ECG_V1_ST, Value = -0.5f, Lo = -20, Hi = 20 },
+                new StpFiles.URec { Code = C.ECG_V1_ST, Value = -0.5f, Lo = -20 },
                 new StpFiles.URec { Code = C.TEMP_1, Value = 8388607 },
                 new StpFiles.URec { Code = C.CO, Value = -32768 }
             };
@@ -107,6 +108,9 @@ namespace StpToolkit.Tests
             Assert.Equal("-2.0", Vital(segs[0], "ST-V1").Element("AlarmLimitLow").Value);
             Assert.Equal("-0.5", Vital(segs[0], "ST-V1").Element("Value").Value);
             Assert.Equal((T0 - 10).ToString(), Vital(segs[0], "ST1").Element("TimeUTC").Value);
+            // a high limit of -32768 is no limit, whatever the low one
+            Assert.Equal(new[] { "60", "", "-2.0", "" }, new[] { "ART-D", "ST-V1" }.SelectMany(p =>
+                new[] { Vital(segs[0], p).Element("AlarmLimitLow").Value, Vital(segs[0], p).Element("AlarmLimitHigh").Value }));
             Assert.Equal("", Vital(segs[0], "RESP").Element("AlarmLimitLow").Value);
             Assert.Equal("NODATA", Vital(segs[0], "TMP-1").Element("Value").Value);
             Assert.DoesNotContain(vitals[0].Elements("VitalSign"), v => (string)v.Element("Parameter") == "CO");
@@ -129,6 +133,32 @@ namespace StpToolkit.Tests
 
             string[] spo2Gap = segs[1].Element("Waveforms").Elements("WaveformData").ElementAt(4).Value.Split(',');
             Assert.Contains("-1277.952", spo2Gap);
+        }
+
+        [Serializable]
+        public class Foreign
+        {
+            public static bool Made;
+
+            [OnDeserialized]
+            void Done(StreamingContext context)
+            {
+                Made = true;
+            }
+        }
+
+        [Fact]
+        public void BlocksOfAForeignTypeAreNotReadBack()
+        {
+            string file = StpFiles.Write(Path.Combine(StpFiles.TempDir(), "CCU_BED02-" + T0 + ".Stp"),
+                new byte[] { 0x55, 86, 0x57 }.Select(tag => StpFiles.Bytes(w =>
+                {
+                    StpFiles.ParPacket(w, T0, 1234, "DOE^JOHN", Pars(T0));
+                    StpFiles.UnityBlock(w, tag, tag == 0x55 ? new ArrayList { new Foreign() } : new Foreign());
+                })).ToArray());
+            Foreign.Made = false;
+            Assert.Equal(3, XDocument.Load(Converter.Run(file)).Root.Elements("Segment").Count());
+            Assert.False(Foreign.Made);
         }
 
         [Fact]
