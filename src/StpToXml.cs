@@ -335,7 +335,7 @@ namespace StpToXml
                         string[] filearray = Filename.Split('-');
                         string WaveCyleStart = filearray[filearray.Length - 1].ToUpper().Replace(".STP", "");
                         // data table for patients found in waveCycle
-                        SqlConnection sqlconn = new SqlConnection(srvr);
+                        using SqlConnection sqlconn = new SqlConnection(srvr);
                         SqlDataAdapter adap = new SqlDataAdapter();
                         SqlCommand comm = new SqlCommand("select top 1 * from wavecycletable where wavecyclestart=@p1", sqlconn);
                         comm.Parameters.Add("@p1", SqlDbType.Int);
@@ -411,6 +411,7 @@ namespace StpToXml
                             doConsoleMsg = false;
                             break;
                         case ViridiaObjectTypes.PATIENT_DEMO_OBJECT:
+                        case ViridiaObjectTypes.PATIENT_DEMO_OBJECT2:
                             ProcessTimeDemo(br);
                             doConsoleMsg = false;
                             break;
@@ -418,6 +419,7 @@ namespace StpToXml
                             doConsoleMsg = false;
                             break;
                         case ViridiaObjectTypes.PATIENT_DATA_OBJECT:
+                        case ViridiaObjectTypes.PATIENT_DATA_OBJECT2:
                             return ProcessTimeData(br);
                             
                         case ViridiaObjectTypes.IMPORT_DATA_OBJECT:
@@ -742,7 +744,7 @@ namespace StpToXml
                     byte[] as3 = br.ReadBytes(4);
 
                     float DtPerTick = 0.025f;
-                    if (Wc.GridHi[i] != 0)
+                    if (Wc.GridHi[i] != Wc.GridLo[i])
                         DtPerTick = (Wc.CalHi[i] - Wc.CalLo[i]) / (Wc.GridHi[i] - Wc.GridLo[i]);
                     else if (Wc.CalHi[i] == 0 && Wc.CalLo[i] == 0 && Wc.GridHi[i] == 0 && Wc.GridLo[i] == 0)
                         DtPerTick = 1;
@@ -1263,7 +1265,7 @@ namespace StpToXml
 
             xW.WriteEndDocument();
             xW.Flush();
-            string xml = Encoding.ASCII.GetString(ms.ToArray());
+            string xml = Encoding.UTF8.GetString(ms.ToArray());
             xW.Close();
             return xml.Replace("</BedMasterEx>", "");
         }
@@ -1279,14 +1281,14 @@ namespace StpToXml
             {
                 VsWriter.WriteEndDocument();
                 VsWriter.Flush();
-                string xml = Encoding.ASCII.GetString(Ms.ToArray());
+                string xml = Encoding.UTF8.GetString(Ms.ToArray());
                 VsWriter.Close();
                 return xml.Remove(0, 22);
             }
             catch (Exception e)
             {
                 ConsoleLog(Filename, "ToXml", e.Message);
-                return e.Message;
+                return string.Empty;
             }
         }
 

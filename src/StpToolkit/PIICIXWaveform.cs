@@ -356,7 +356,7 @@ namespace StpToXml
                         var parts = Filename.Split('-');
                         var wcstart = parts[parts.Length - 1].ToUpper().Replace(".STP", "");
 
-                        var conn = new SqlConnection(connString);
+                        using var conn = new SqlConnection(connString);
                         var wcDataAdapter = new SqlDataAdapter();
                         var cmd = new SqlCommand("select top 1 * from wavecycletable where wavecyclestart=@p1", conn);
                         cmd.Parameters.Add("@p1", SqlDbType.Int);
@@ -471,7 +471,7 @@ namespace StpToXml
             memStream.Position = 0;
             var formatter = new BinaryFormatter { Binder = new ParDataBinder() };
             ParArray = (ArrayList)formatter.Deserialize(memStream);
-
+            if (ParArray.Count == 0) return 0;
 
             var parData = (WDeviceData.ViridiaParData)ParArray[0];
 
@@ -509,7 +509,7 @@ namespace StpToXml
 
             var filenoext = Path.GetFileName(filename);
             var ext = Path.GetExtension(filenoext);
-            filenoext = filenoext.Replace(ext, "");
+            filenoext = filenoext.Substring(0, filenoext.Length - ext.Length);
             var parts = filenoext.Split('_');
             var a = parts[0];
             var b = "";
@@ -556,7 +556,7 @@ namespace StpToXml
             xtw.WriteEndDocument();
             xtw.Flush();
 
-            var header = Encoding.ASCII.GetString(ms.ToArray());
+            var header = Encoding.UTF8.GetString(ms.ToArray());
             xtw.Close();
 
             return (header.Replace("</BedMasterEx>", ""));
@@ -577,7 +577,7 @@ namespace StpToXml
             catch (Exception exp)
             {
                 ConsoleLog(Filename, "ToXml", exp.Message);
-                return exp.Message;
+                return string.Empty;
             }
         }
 
@@ -942,6 +942,7 @@ namespace StpToXml
                             VsWriter.WriteAttributeString("", "Samples", "", "64");
                             break;
                         default:
+                            VsWriter.WriteEndElement(); // WaveformData
                             continue;
                     }
 

@@ -39,7 +39,7 @@ namespace StpToolkit.Tests
                 new StpFiles.VRec { Label = P.TEMP_PAR, Time = T0, Values = new[] { StpFiles.Float11073(372, -1) } },
                 new StpFiles.VRec { Label = P.RESP_PAR, Time = T0, Values = new[] { 0x007FFFFF } }
             };
-            Func<int, int, StpFiles.Alarm[]> alarm = (status, t) => new[] { new StpFiles.Alarm { Uid = 1, Id = 5, Status = status, Time = t, Message = "**HR HI" } };
+            Func<int, int, StpFiles.Alarm[]> alarm = (status, t) => new[] { new StpFiles.Alarm { Uid = 1, Id = 5, Status = status, Time = t, Message = "**FC ÉLEVÉE" } };
             return StpFiles.Write(Path.Combine(dir, "ICU_BED01-" + T0 + ".Stp"),
                 StpFiles.Bytes(w =>
                 {
@@ -49,6 +49,20 @@ namespace StpToolkit.Tests
                 }),
                 StpFiles.Bytes(w => StpFiles.Data(w, T0 + 1, Waves(sample), vitals, alarm(1, T0))),
                 StpFiles.Bytes(w => StpFiles.Data(w, T0 + 2, Waves(sample), vitals, alarm(2, T0))));
+        }
+
+        // A segment of demographics alone, which holds no time, then segments at T0, T0 + 1 and T0 + 2;
+        // every object is of the second demographics and data types.
+        public static string ViridiaFile2(string path)
+        {
+            Func<ViridiaObjectTypes, byte[], byte[]> retype = (type, segment) =>
+            {
+                segment[0] = (byte)type;
+                return segment;
+            };
+            return StpFiles.Write(path, new[] { retype(ViridiaObjectTypes.PATIENT_DEMO_OBJECT2, StpFiles.Bytes(w => StpFiles.Demo(w, "BED02", "John", "Roe", "MRN101"))) }
+                .Concat(Enumerable.Range(0, 3).Select(k => retype(ViridiaObjectTypes.PATIENT_DATA_OBJECT2,
+                    StpFiles.Bytes(w => StpFiles.Data(w, T0 + k, Waves(7), new StpFiles.VRec[0], new StpFiles.Alarm[0]))))).ToArray());
         }
 
         static string Value(XElement vitals, string par)
@@ -88,7 +102,7 @@ namespace StpToolkit.Tests
             Assert.Equal("NODATA", Value(vitals, "RESP"));
 
             XElement[] alarms = segs.Select(s => s.Element("Alarms").Element("Alarm")).ToArray();
-            Assert.Equal("**HR HI", alarms[0].Element("Message").Value);
+            Assert.Equal("**FC ÉLEVÉE", alarms[0].Element("Message").Value);
             Assert.Equal("2", alarms[0].Element("Level").Value);
             Assert.Equal(T0.ToString(), alarms[0].Element("StartTimeUTC").Value);
             Assert.Equal("-1", alarms[0].Element("SilenceTimeUTC").Value);
@@ -119,7 +133,9 @@ namespace StpToolkit.Tests
             string samples = string.Concat(Enumerable.Range(0, 128).Select(i => (i == 1 ? "0201" : "0A00")));
             string physio = "<PhysioData><Time>2023-11-14T22:13:20Z</Time>" +
                 "<Alerts><Alert><Label>***APNEA</Label><Code>3001</Code><Severity>0</Severity><Kind>0</Kind><IsSilenced>1</IsSilenced></Alert></Alerts>" +
-                "<Waves><Wave><WaveAttributes><WaveAttribute><PhysioId>131330</PhysioId><Label>II</Label><UnitLabel>mV</UnitLabel>" +
+                "<Waves><Wave><WaveAttributes><WaveAttribute><PhysioId>150452</PhysioId><Label>PLETH</Label></WaveAttribute></WaveAttributes>" +
+                "<WaveSegments><WaveSegment><SamplePeriod>32</SamplePeriod></WaveSegment></WaveSegments></Wave>" +
+                "<Wave><WaveAttributes><WaveAttribute><PhysioId>131330</PhysioId><Label>II</Label><UnitLabel>mV</UnitLabel>" +
                 "<CalibrationAbsUpper>1</CalibrationAbsUpper><CalibrationAbsLower>0</CalibrationAbsLower><CalibrationScaledUpper>200</CalibrationScaledUpper><CalibrationScaledLower>0</CalibrationScaledLower>" +
                 "</WaveAttribute></WaveAttributes><WaveSegments><WaveSegment><SamplePeriod>8</SamplePeriod><WaveSamples>" + samples + "</WaveSamples>" +
                 "<UnavailableSamples><SampleRange><Start>126</Start><Stop>128</Stop></SampleRange></UnavailableSamples></WaveSegment></WaveSegments></Wave></Waves></PhysioData>";
@@ -168,7 +184,9 @@ namespace StpToolkit.Tests
             Assert.Equal(T0.ToString(), alarm.Element("SilenceTimeUTC").Value);
             Assert.Equal("Red", alarm.Element("Severity").Value);
 
-            XElement wave = seg.Element("Waveforms").Element("WaveformData");
+            // a sample period it doesn't know leaves that wave without samples, and closes it
+            Assert.Equal(new[] { "PLETH", "II" }, seg.Element("Waveforms").Elements("WaveformData").Select(d => (string)d.Attribute("Label")));
+            XElement wave = seg.Element("Waveforms").Elements("WaveformData").Last();
             Assert.Equal("II", (string)wave.Attribute("Label"));
             Assert.Equal("128", (string)wave.Attribute("Samples"));
             string[] samples = wave.Value.Split(',');
