@@ -64,6 +64,7 @@ namespace StpToXml
         static int EndTimeSegment;
 
         static int ThreadCnt;
+        static readonly object TimeSearchLock = new object();
 
         static void InitVariables()
         {
@@ -138,7 +139,7 @@ namespace StpToXml
                                     if (FamilySet)
                                     {
                                         System.Console.WriteLine("Family type (-u or -p) may only be set once.");
-                                        return;
+                                        Exit();
                                     }
                                     IsUnity = true;
                                     FamilySet = true;
@@ -147,7 +148,7 @@ namespace StpToXml
                                     if (FamilySet)
                                     {
                                         System.Console.WriteLine("Family type (-u or -p) may only be set once.");
-                                        return;
+                                        Exit();
                                     }
                                     IsUnity = false;
                                     FamilySet = true;
@@ -633,6 +634,9 @@ namespace StpToXml
                             Console.WriteLine("Start Time of file: " + ParDateTime(tm));
                         }
                         if (tm == 0) {
+                            idx++;
+                            offset += inflater.TotalIn;
+                            fs.Seek(offset, SeekOrigin.Begin);
                             continue;
                         }
                         if (tm > StartTime)
@@ -737,11 +741,11 @@ namespace StpToXml
                     string outputFile = Path.Combine(OutputFile, Path.GetFileName(Files[i]));
                     if (IsJSON)
                     {
-                        outputFile = outputFile.Replace(".Stp", ".json");
+                        outputFile = Path.ChangeExtension(outputFile, ".json");
                     }
                     else
                     {
-                        outputFile = outputFile.Replace(".Stp", ".xml");
+                        outputFile = Path.ChangeExtension(outputFile, ".xml");
                     }
                     fileList.Add(new Tuple<string, string>(Files[i], outputFile));
                 } // for each file
@@ -789,7 +793,7 @@ namespace StpToXml
 
                 Thread.Sleep(1000);
             }
-            while (ThreadCnt > 0);
+            while (ThreadCnt > 0 || fileList.Count > 0);
         }
 
         public static void ClearCurrentConsoleLine()
@@ -818,11 +822,18 @@ namespace StpToXml
 
                 FileStream fs = new FileStream(inputStpFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                 
+                // each file's own range: the -dir threads share the statics
+                long startSegment = StartSegment, endSegment = EndSegment;
                 if (UsingTimeSearch)
                 {
-                    FindTimeSegments(fs);
-                    StartSegment = StartTimeSegment;
-                    EndSegment = EndTimeSegment;
+                    lock (TimeSearchLock)
+                    {
+                        StartTimeSegment = 0;
+                        EndTimeSegment = -1;
+                        FindTimeSegments(fs);
+                        startSegment = StartTimeSegment;
+                        endSegment = EndTimeSegment;
+                    }
                 }
 
                 string header = wave.XmlHeader(fs.Name);
@@ -853,6 +864,7 @@ namespace StpToXml
                     {
                         ConsoleLog(inputStpFile, "Could not initialize socket connection.");
                         ConsoleLog(inputStpFile, e.Message);
+                        fs.Close();
                         return;
                     }
                 }
@@ -948,7 +960,7 @@ namespace StpToXml
                         for (int i = 0; i < inflater.TotalOut; i++)
                             b[i] = outbuf[i];
 
-                        if (!(idx < StartSegment))
+                        if (!(idx < startSegment))
                         {
                             wave.InitWaveChannels(idx, offset);
                             wave.Add(b, (int)inflater.TotalOut);
@@ -961,7 +973,7 @@ namespace StpToXml
                                 }
                                 else
                                 {
-                                    if (idx != StartSegment) streamWriter.Write(",\r\n");
+                                    if (idx != startSegment) streamWriter.Write(",\r\n");
 
                                     string data = wave.ToXml(idx, offset);
 
@@ -1005,7 +1017,7 @@ namespace StpToXml
                             doc.LoadXml(sb.ToString());
 
                             string json = Newtonsoft.Json.JsonConvert.SerializeXmlNode(doc, Newtonsoft.Json.Formatting.Indented);
-                            Byte[] data = Encoding.ASCII.GetBytes(json);
+                            Byte[] data = Encoding.UTF8.GetBytes(json);
 
                             for (int i = 0; i < 2; i++)
                             {
@@ -1039,7 +1051,7 @@ namespace StpToXml
                         }
                         else
                         {
-                            Byte[] data = Encoding.ASCII.GetBytes(sb.ToString());
+                            Byte[] data = Encoding.UTF8.GetBytes(sb.ToString());
 
                             for (int i = 0; i < 2; i++)
                             {
@@ -1076,7 +1088,7 @@ namespace StpToXml
                     }
 
                     fs.Seek(offset, SeekOrigin.Begin);
-                    if (EndSegment != -1 && idx > EndSegment)
+                    if (endSegment != -1 && idx > endSegment)
                     {
                         break;
                     }
@@ -1167,7 +1179,14 @@ namespace StpToXml
                     {
                         StpFile = file;
 
-                        GetFileInfo(StpFile, isunity, iscarescape, PollDB, IsPiicIX);
+                        try
+                        {
+                            GetFileInfo(StpFile, isunity, iscarescape, PollDB, IsPiicIX);
+                        }
+                        catch (Exception e)
+                        {
+                            ConsoleLog(StpFile, e.Message);
+                        }
                     }
                 }
                 else
@@ -1176,7 +1195,14 @@ namespace StpToXml
                     {
                         StpFile = file;
 
-                        GetFileInfo(StpFile, isunity, iscarescape, PollDB, IsPiicIX);
+                        try
+                        {
+                            GetFileInfo(StpFile, isunity, iscarescape, PollDB, IsPiicIX);
+                        }
+                        catch (Exception e)
+                        {
+                            ConsoleLog(StpFile, e.Message);
+                        }
                     }
                 }
             }
@@ -1214,11 +1240,16 @@ namespace StpToXml
                         try
                         {
                             workSheet.SaveAs(outfile, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value, Missing.Value);
-                            ExcelApp.Quit();
                         }
                         catch (Exception)
                         {
-                            System.Console.WriteLine("Excel file could not be saved!");
+                            System.Console.WriteLine("Excel file could not be saved! Will attempt to make a csv file instead.");
+                            saveAsExcel = false;
+                            saveAsCsv = true;
+                        }
+                        finally
+                        {
+                            ExcelApp.Quit();
                         }
                     }
                     catch (Exception e)
@@ -1308,6 +1339,7 @@ namespace StpToXml
             byte[] outbuf = new byte[inBuffer.Length * 40];
 
             int count = fs.Read(inBuffer, 0, inBuffer.Length);
+            fs.Close();
             if (count == 0)
             {
                 AddToTable(Stpfile, "", new DateTime(1901, 1, 1), new DateTime(1901, 1, 1), "", "", "");

@@ -13,6 +13,7 @@ namespace StpToolkit.Tests
         static string CensusDir()
         {
             string dir = StpFiles.TempDir();
+            File.WriteAllText(Path.Combine(dir, "BAD_BED03-" + UnityTests.T0 + ".Stp"), "not a recording");   // read before sub's files
             UnityTests.UnityFile(dir);
             UnityTests.UnityFile(Directory.CreateDirectory(Path.Combine(dir, "sub")).FullName, 34, "SICU");
             return dir;

@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -8,6 +9,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using WDeviceData;
 using Xunit;
 
 namespace StpToolkit.Tests
@@ -68,6 +70,36 @@ namespace StpToolkit.Tests
             string file = family == "-p" ? PhilipsTests.ViridiaFile(dir) : family == "-pix" ? PhilipsTests.PiicFile(dir) : UnityTests.UnityFile(dir);
             string when = Local(T0 + step);
             Assert.Equal(new[] { "1" }, SegmentNumbers(Converter.Run(file, family, "-stime", when, "-etime", when)));
+        }
+
+        [Fact]
+        public void TimeRangeSkipsSegmentsThatHoldNoTime()
+        {
+            string dir = StpFiles.TempDir();
+            string file = PhilipsTests.ViridiaFile2(Path.Combine(dir, "ICU_BED02-" + T0 + ".Stp"));
+            string when = Local(T0 + 1);
+            Assert.Contains("Processed", RunInTerminal(file, "-p", "-stime", when, "-etime", when));
+            Assert.Equal(new[] { "2" }, SegmentNumbers(Path.ChangeExtension(file, ".xml")));
+
+            // a PIIC iX vitals block with no parameters
+            Func<ViridiaParData[], byte[]> vitals = pars => StpFiles.Bytes(w => StpFiles.Ix(w, ViridiaObjectTypes.iC_VITTIM, StpFiles.Serialize(new ArrayList(pars))));
+            string piic = StpFiles.Write(Path.Combine(dir, "PICU_BED07-" + T0 + ".Stp"), vitals(new[] { StpFiles.Vpd(ViridiaParCodes.EmeParCode.NullParCode, 0, T0) }),
+                vitals(new ViridiaParData[0]), vitals(new[] { StpFiles.Vpd(ViridiaParCodes.EmeParCode.NullParCode, 0, T0 + 1) }));
+            Assert.Equal(new[] { "0", "1", "2" }, SegmentNumbers(Converter.Run(piic, "-pix", "-stime", Local(T0), "-etime", Local(T0 + 1))));
+        }
+
+        [Fact]
+        public void DirWithATimeRangeConvertsEveryFileInItsOwnRange()
+        {
+            string dir = StpFiles.TempDir(), outDir = StpFiles.TempDir();
+            string first = PhilipsTests.ViridiaFile(StpFiles.TempDir()), second = PhilipsTests.ViridiaFile2(Path.Combine(StpFiles.TempDir(), "second.Stp"));
+            for (int i = 1; i <= 23; i++)   // more files than run at once
+                File.Copy(i % 2 == 1 ? first : second, Path.Combine(dir, "ICU_BED" + i.ToString("00") + "-" + T0 + ".Stp"));
+            string when = Local(T0 + 1);
+            RunInTerminal("-dir", dir, "-p", "-stime", when, "-etime", when, "-o", outDir);
+            string[] outputs = Directory.GetFiles(outDir).OrderBy(n => n).ToArray();
+            Assert.Equal(Enumerable.Range(1, 23).Select(i => "ICU_BED" + i.ToString("00") + "-" + T0 + ".xml"), outputs.Select(Path.GetFileName));
+            Assert.Equal(Enumerable.Range(1, 23).Select(i => i % 2 == 1 ? "1" : "2"), outputs.Select(o => string.Join(",", SegmentNumbers(o))));
         }
 
         [Fact]
