@@ -9,7 +9,6 @@ using System.Xml;
 using System.Data.SqlClient;
 using System.Data;
 using System.Configuration;
-using System.Runtime.Serialization;
 
 using BedUtils;
 
@@ -2774,7 +2773,7 @@ namespace StpToXml
                                 ms1.Position = 0;
 
                                 System.Runtime.Serialization.Formatters.Binary.BinaryFormatter bf = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
-                                bf.Binder = new BlobBinder();
+                                bf.Binder = new PIICIXWaveform.ParDataBinder();
                                 ArrayList sps = (ArrayList)bf.Deserialize(ms1);
                                 byte[] rawBytes = ms1.ToArray();
 
@@ -2803,7 +2802,7 @@ namespace StpToXml
                             ms1.Position = 0;
 
                             System.Runtime.Serialization.Formatters.Binary.BinaryFormatter bf = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
-                            bf.Binder = new BlobBinder();
+                            bf.Binder = new PIICIXWaveform.ParDataBinder();
                             AlarmObject uao = (AlarmObject)bf.Deserialize(ms1);
                             this.Channels.AlarmArray.Add(uao);
                         }
@@ -2821,7 +2820,7 @@ namespace StpToXml
                             byte[] buf1 = br.ReadBytes(len);
                             MemoryStream ms1 = new MemoryStream();
                             System.Runtime.Serialization.Formatters.Binary.BinaryFormatter bf = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
-                            bf.Binder = new BlobBinder();
+                            bf.Binder = new PIICIXWaveform.ParDataBinder();
                             ms1.Write(buf1, 0, buf1.Length);
                             ms1.Seek(0, SeekOrigin.Begin);
                             UnityPidObject pid = (UnityPidObject)bf.Deserialize(ms1);
@@ -3483,17 +3482,5 @@ namespace StpToXml
         #endregion
 
         public int swfDispConfigPktSize = 0x22;
-
-        // The blocks that follow a parameter packet hold only ArrayLists and this program's own data types.
-        private sealed class BlobBinder : SerializationBinder
-        {
-            public override Type BindToType(string assemblyName, string typeName)
-            {
-                Type type = Type.GetType(typeName + ", " + assemblyName);
-                if (type != null && (type == typeof(ArrayList) || type.Assembly == typeof(UnityPidObject).Assembly))
-                    return type;
-                throw new SerializationException("Unexpected type in Unity data: " + typeName);
-            }
-        }
     }
 }

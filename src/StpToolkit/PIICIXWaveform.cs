@@ -1478,7 +1478,8 @@ namespace StpToXml
 
         #endregion //Methods
 
-        private sealed class ParDataBinder : SerializationBinder
+        // Serialized blocks hold only ArrayLists and this program's own data types (WDeviceData, and the Unity alarm and pid objects).
+        internal sealed class ParDataBinder : SerializationBinder
         {
             public override Type BindToType(string assemblyName, string typeName)
             {
