@@ -1464,10 +1464,9 @@ namespace StpToXml
             this.PatList = new List<PatientObject>();
             this.FirstPatientInfo = new PatientObject();
             this.hasWrittenOutPatInfo = false;
-            WDeviceData.UnityParCodes upc = new WDeviceData.UnityParCodes();
             this.Filename = filename;
             if (this.IsCarescape)
-                this.swfDispConfigPktSize = RT_BP3_ID;
+                this.swfDispConfigPktSize = 0x32;
             Par = new BedUtils.UnityVitalSigns("", isCarescape);
 
             SegmentNum = -1;
@@ -1506,7 +1505,7 @@ namespace StpToXml
 
             this.dispCfg = new SwfDispConfigPkt();
             this.dispCfg.wf_list = new short[8];
-            this.dispCfg.wf_list[0] = IPAddress.NetworkToHostOrder((short)8);
+            this.dispCfg.wf_list[0] = IPAddress.NetworkToHostOrder((short)RT_II_LEAD_ECG);
             this.dispCfg.wf_list[1] = IPAddress.NetworkToHostOrder((short)RT_BP1);
             this.dispCfg.wf_list[2] = IPAddress.NetworkToHostOrder((short)RT_BP2);
             if (!blnk)
@@ -1577,7 +1576,7 @@ namespace StpToXml
             Channels.data = new short[numChannels, 67200];
             Channels.wf_list = new short[numChannels];
             Channels.parId = new byte[numChannels];
-            Channels.ParArray = new ArrayList[RT_O2];
+            Channels.ParArray = new ArrayList[60];
             Channels.Uom = new string[numChannels];
             Channels.AlarmArray = new List<AlarmObject>();
 
@@ -1707,8 +1706,6 @@ namespace StpToXml
 
                 w.WriteAttributeString("", "N", "", segment.ToString());
                 w.WriteAttributeString("", "Offset", "", offset.ToString());
-
-                WDeviceData.UnityParCodes upc = new WDeviceData.UnityParCodes();
 
                 for (int pchk = 0; pchk < parIndex; pchk++)
                 {
@@ -1953,7 +1950,7 @@ namespace StpToXml
                             if (this.IsJSON) w.WriteAttributeString("", "json:Array", "", "true");
 
                             w.WriteStartElement("", "Parameter", "");
-                            w.WriteString(upc.EmeParCodeString[(int)pd.Par]);
+                            w.WriteString(unityParCodes.EmeParCodeString[(int)pd.Par]);
                             w.WriteEndElement();
 
                             w.WriteStartElement("", "BpChannel", "");
@@ -1987,7 +1984,7 @@ namespace StpToXml
                                 case WDeviceData.UnityParCodes.EmeParCode.ECG_V_ST:
                                 case WDeviceData.UnityParCodes.EmeParCode.ECG_3_ST:
                                 case WDeviceData.UnityParCodes.EmeParCode.ECG_4_ST:
-                                    DateTime parDT = ParDateTime(Convert.ToInt32(unixTime));
+                                    DateTime parDT = ParDateTime(unixTime);
                                     DateTime dtTime = ParDateTime(pd.ParTime);
                                     DateTime newdt = new DateTime(parDT.Year, parDT.Month, parDT.Day, dtTime.Hour, dtTime.Minute, dtTime.Second);
                                     w.WriteString(GetUTCTime(newdt).ToString());
@@ -1999,8 +1996,8 @@ namespace StpToXml
                             w.WriteEndElement();
 
                             w.WriteStartElement("", "Value", "");
-                            w.WriteAttributeString("", "UOM", "", upc.EmeParCodeUom[(int)pd.Par]);
-                            if (upc.EmeParCodeString[(int)pd.Par] == "SPO2-%")
+                            w.WriteAttributeString("", "UOM", "", unityParCodes.EmeParCodeUom[(int)pd.Par]);
+                            if (unityParCodes.EmeParCodeString[(int)pd.Par] == "SPO2-%")
                                 w.WriteAttributeString("", "Q", "", GetSPO2Strength(pd));
                             else
                                 w.WriteAttributeString("", "Q", "", "");
@@ -2016,16 +2013,16 @@ namespace StpToXml
                             this.FindLimits(pd, ref lolimit, ref hilimit);
 
                             string lowLabel = "", highLabel = "";
-                            if (upc.EmeParCodeString[(int)pd.Par] != "PVC" && lolimit != string.Empty)
+                            if (unityParCodes.EmeParCodeString[(int)pd.Par] != "PVC" && lolimit != string.Empty)
                             {
-                                lowLabel = upc.EmeParCodeString[(int)pd.Par] + " LO";
+                                lowLabel = unityParCodes.EmeParCodeString[(int)pd.Par] + " LO";
                             }
                             else
                                 lolimit = string.Empty;
 
                             if (hilimit != string.Empty)
                             {
-                                highLabel = upc.EmeParCodeString[(int)pd.Par] + " HI";
+                                highLabel = unityParCodes.EmeParCodeString[(int)pd.Par] + " HI";
                             }
 
                             w.WriteStartElement("", "AlarmLimitLow", "");
@@ -2069,7 +2066,7 @@ namespace StpToXml
                                 if (this.IsJSON) w.WriteAttributeString("", "json:Array", "", "true");
 
                                 w.WriteStartElement("", "Parameter", "");
-                                w.WriteString(upc.EmeParCodeString[(int)pd.Par]);
+                                w.WriteString(unityParCodes.EmeParCodeString[(int)pd.Par]);
                                 w.WriteEndElement();
 
                                 w.WriteStartElement("", "BpChannel", "");
@@ -2084,8 +2081,8 @@ namespace StpToXml
                                 w.WriteEndElement();
 
                                 w.WriteStartElement("", "Value", "");
-                                w.WriteAttributeString("", "UOM", "", upc.EmeParCodeUom[(int)pd.Par]);
-                                if (upc.EmeParCodeString[(int)pd.Par] == "SPO2-%")
+                                w.WriteAttributeString("", "UOM", "", unityParCodes.EmeParCodeUom[(int)pd.Par]);
+                                if (unityParCodes.EmeParCodeString[(int)pd.Par] == "SPO2-%")
                                     w.WriteAttributeString("", "Q", "", GetSPO2Strength(pd));
                                 else
                                     w.WriteAttributeString("", "Q", "", "");
@@ -2206,7 +2203,7 @@ namespace StpToXml
 
                         w.WriteAttributeString("", "DisplayOrder", "", "");
 
-                        for (int i = 0; i < 16; i++)
+                        for (int i = 0; i < numChannels; i++)
                         {
                             if (this.Channels.parId[i] == 0)
                             {
@@ -2294,7 +2291,7 @@ namespace StpToXml
                 case RT_BP6:
                 case RT_BP7:
                 case RT_BP8:
-                    return this.Par.GetBpSiteLabel(this.Channels.ParArray[0], (int)parid);
+                    return this.Par.GetBpSiteLabel(this.Channels.ParArray[0], parid);
                 case RT_SaO2:
                 case RT_AO2M:
                 case RT_AO2X1:
@@ -2334,7 +2331,7 @@ namespace StpToXml
                 case RT_GAS4:
                 case RT_GAS5:
                 case RT_GAS6:
-                    return this.Par.GetGasSiteLabel(this.Channels.ParArray[0], (int)parid);
+                    return this.Par.GetGasSiteLabel(this.Channels.ParArray[0], parid);
                 case RT_O2:
                     return "O2";
 
@@ -2391,7 +2388,7 @@ namespace StpToXml
                     Channels.wf_list[i] = IPAddress.NetworkToHostOrder(dispCfg.wf_list[i]);
                 }
 
-                Channels.mr_rate[parIndex] = RT_O2;
+                Channels.mr_rate[parIndex] = 60;
                 Channels.data[parIndex, waveIndex] = IPAddress.NetworkToHostOrder(pkt60.wSample);
             }
             catch (Exception exc)
@@ -2759,11 +2756,11 @@ namespace StpToXml
 
                         // read any possible "special" data from transmitter
                         currPos = br.Position;
-                        byte ttt;
+                        byte blockType;
                         while (true)
                         {
-                            ttt = br.ReadByte();
-                            if (ttt == 0x55)
+                            blockType = br.ReadByte();
+                            if (blockType == 0x55)
                             {
                                 if (this.ImportedPars == null) this.ImportedPars = new ArrayList();
                                 int len = br.ReadInt32();
@@ -2775,7 +2772,6 @@ namespace StpToXml
                                 System.Runtime.Serialization.Formatters.Binary.BinaryFormatter bf = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
                                 bf.Binder = new PIICIXWaveform.ParDataBinder();
                                 ArrayList sps = (ArrayList)bf.Deserialize(ms1);
-                                byte[] rawBytes = ms1.ToArray();
 
                                 foreach (object upd in sps)
                                 {
@@ -2792,8 +2788,8 @@ namespace StpToXml
                         }
 
                         currPos = br.Position;
-                        ttt = br.ReadByte();
-                        if (ttt == RT_BISM)
+                        blockType = br.ReadByte();
+                        if (blockType == 0x56)
                         {
                             int len = br.ReadInt32();
                             byte[] buf1 = br.ReadBytes(len);
@@ -2813,8 +2809,8 @@ namespace StpToXml
                         }
 
                         currPos = br.Position;
-                        ttt = br.ReadByte();
-                        if (ttt == 0x57)
+                        blockType = br.ReadByte();
+                        if (blockType == 0x57)
                         {
                             int len = br.ReadInt32();
                             byte[] buf1 = br.ReadBytes(len);
@@ -2845,7 +2841,7 @@ namespace StpToXml
                                 {
                                     this.PatNameChanged = true;
                                     AgeCode = pid.agecode.ToString();
-                                    po.AgeCode = AgeCode.ToString();
+                                    po.AgeCode = AgeCode;
                                     po.PatientAdmitTime = ParDateTime(prevParTime).ToString();
                                 }
                             }
@@ -3159,8 +3155,6 @@ namespace StpToXml
         {
             DateTime utcStart = new DateTime(1970, 1, 1, 0, 0, 0, 0);
             utcStart = utcStart.AddSeconds(unixTime);
-
-            string xd = utcStart.ToLocalTime().ToString();
 
             return utcStart.ToLocalTime();
         }
