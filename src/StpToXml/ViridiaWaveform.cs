@@ -559,8 +559,6 @@ namespace StpToXml
                 PatientId = Pc.DecodeString(br.ReadBytes(32));
                 br.ReadBytes(42);
                 
-                PhilipsConverter pc = new PhilipsConverter();
-
                 int val = br.ReadInt32();
                 byte[] timeregainedbuf = br.ReadBytes(32);
                 
@@ -614,33 +612,33 @@ namespace StpToXml
               
                 time = br.ReadBytes(7);
 
-                int tstamp;
+                int row;
                 if (!BlankHipa)
                 {
                     if (PollDatabase)
                     {
-                        for (tstamp = 0; tstamp < AllPatients.Rows.Count; tstamp++)
+                        for (row = 0; row < AllPatients.Rows.Count; row++)
                         {
-                            if (vtime == (int)AllPatients.Rows[tstamp]["EventTime"] || vtime + 1 == (int)AllPatients.Rows[tstamp]["EventTime"] || vtime - 1 == (int)AllPatients.Rows[tstamp]["EventTime"])
+                            if (vtime == (int)AllPatients.Rows[row]["EventTime"] || vtime + 1 == (int)AllPatients.Rows[row]["EventTime"] || vtime - 1 == (int)AllPatients.Rows[row]["EventTime"])
                             {
                                 VsWriter.WriteStartElement("", "PatientName", "");
                                 if (IsJSON)
                                     VsWriter.WriteAttributeString("", "json:Array", "", "true");
-                                VsWriter.WriteAttributeString("", "ID", "", (string)AllPatients.Rows[tstamp]["PatientID"]);
-                                VsWriter.WriteAttributeString("", "Time", "", ParDateTime((int)AllPatients.Rows[tstamp]["EventTime"]).ToString());
-                                VsWriter.WriteAttributeString("", "TimeUTC", "", ((int)AllPatients.Rows[tstamp]["EventTime"]).ToString());
+                                VsWriter.WriteAttributeString("", "ID", "", (string)AllPatients.Rows[row]["PatientID"]);
+                                VsWriter.WriteAttributeString("", "Time", "", ParDateTime((int)AllPatients.Rows[row]["EventTime"]).ToString());
+                                VsWriter.WriteAttributeString("", "TimeUTC", "", ((int)AllPatients.Rows[row]["EventTime"]).ToString());
                                 VsWriter.WriteAttributeString("", "AgeCode", "", "");
-                                VsWriter.WriteString((string)AllPatients.Rows[tstamp]["PatientName"]);
+                                VsWriter.WriteString((string)AllPatients.Rows[row]["PatientName"]);
                                 VsWriter.WriteEndElement();
-                                if (!PatientNames.Contains((string)AllPatients.Rows[tstamp]["PatientName"]))
-                                    PatientNames = PatientNames + (string)AllPatients.Rows[tstamp]["PatientName"] + ";";
-                                AllPatients.Rows.RemoveAt(tstamp);
-                                tstamp--;
+                                if (!PatientNames.Contains((string)AllPatients.Rows[row]["PatientName"]))
+                                    PatientNames = PatientNames + (string)AllPatients.Rows[row]["PatientName"] + ";";
+                                AllPatients.Rows.RemoveAt(row);
+                                row--;
                             }
-                            else if (vtime > (int)AllPatients.Rows[tstamp]["EventTime"])
+                            else if (vtime > (int)AllPatients.Rows[row]["EventTime"])
                             {
-                                AllPatients.Rows.RemoveAt(tstamp);
-                                tstamp--;
+                                AllPatients.Rows.RemoveAt(row);
+                                row--;
                             }
                         }
                     }
@@ -672,7 +670,7 @@ namespace StpToXml
                     }
                 }
                 FirstLoop = true;
-                int waveCnt = ProcessWaves(br);
+                ProcessWaves(br);
                 ProcessVitals(br);
                 ProcessAlerts(br);
                 ImportDataPresent = false;
@@ -824,7 +822,6 @@ namespace StpToXml
             ImportParArray = (ArrayList)bf.Deserialize(ms);
 
             ViridiaParData Vpd;
-            ViridiaParCodes Vpc = new ViridiaParCodes();
             VsWriter.WriteStartElement("", "ImportedData", "");
             if (IsJSON)
                 VsWriter.WriteAttributeString("", "json:Array", "", "true");
@@ -844,7 +841,7 @@ namespace StpToXml
                     if (IsJSON)
                         VsWriter.WriteAttributeString("", "json:Array", "", "true");
                     VsWriter.WriteStartElement("", "Parameter", "");
-                    VsWriter.WriteString(Vpc.EmeParCodeString[(int)Vpd.Par]);
+                    VsWriter.WriteString(VParCodes.EmeParCodeString[(int)Vpd.Par]);
                     VsWriter.WriteEndElement();
                     VsWriter.WriteStartElement("", "BpChannel", "");
                     VsWriter.WriteEndElement();
@@ -858,7 +855,7 @@ namespace StpToXml
                     string ParLabel = string.Empty;
                     if (Vpd.Par == ViridiaParCodes.EmeParCode.DIAGNOSTIC_RHYTHM_PAR)
                     { ViridiaParCodes.RhythmCodes rc = (ViridiaParCodes.RhythmCodes)Vpd.ParValue;
-                        ParLabel = Vpc.GetRhythmLabel(rc);
+                        ParLabel = VParCodes.GetRhythmLabel(rc);
                     }
                     else if (Vpd.Par == ViridiaParCodes.EmeParCode.BIRTHWEIGHT_PAR)
                     {
@@ -867,7 +864,7 @@ namespace StpToXml
                     else
                     { ParLabel = VParCodes.GetValue(Vpd.Par, Vpd.ParValue);
                     }
-                    VsWriter.WriteAttributeString("", "UOM", "", Vpc.EmeParCodeUom[(int)Vpd.Par]);
+                    VsWriter.WriteAttributeString("", "UOM", "", VParCodes.EmeParCodeUom[(int)Vpd.Par]);
                     if (Vpd.ParValue == 8388607.0f || Vpd.ParValue == -32768.0f)
                         VsWriter.WriteString("NODATA");
                     else
@@ -938,8 +935,6 @@ namespace StpToXml
                 Vvs = new ViridiaVitalSigns(Bed);
                 ParArray = Vvs.ProcessPar(br);
 
-                ViridiaParCodes vpc = new ViridiaParCodes();
-
                 ViridiaParData Vpd = (ViridiaParData)ParArray[0];
                
           
@@ -960,60 +955,60 @@ namespace StpToXml
                         if (IsJSON)
                             VsWriter.WriteAttributeString("", "json:Array", "", "true");
                         VsWriter.WriteStartElement("", "Parameter", "");
-                        VsWriter.WriteString(vpc.EmeParCodeString[(int)Vpd.Par]);
+                        VsWriter.WriteString(VParCodes.EmeParCodeString[(int)Vpd.Par]);
                         VsWriter.WriteEndElement();
                         VsWriter.WriteStartElement("", "BpChannel", "");
                         VsWriter.WriteEndElement();
                         VsWriter.WriteStartElement("", "Time", "");
-                        switch ((int)Vpd.Par)
+                        switch (Vpd.Par)
                         {
-                            case 41:
-                            case 42:
-                            case 43:
-                            case 59:
-                            case 60:
-                            case 61:
+                            case ViridiaParCodes.EmeParCode.NBP_S_PAR:
+                            case ViridiaParCodes.EmeParCode.NBP_D_PAR:
+                            case ViridiaParCodes.EmeParCode.NBP_M_PAR:
+                            case ViridiaParCodes.EmeParCode.ART_S_PAR:
+                            case ViridiaParCodes.EmeParCode.ART_D_PAR:
+                            case ViridiaParCodes.EmeParCode.ART_M_PAR:
                                 DateTime fragment = DateTime.Parse(VTime);
                                 DateTime pardt = ParDateTime(Vpd.ParTime);
                                 DateTime convtime = new DateTime(fragment.Year, fragment.Month, fragment.Day, pardt.Hour, pardt.Minute, pardt.Second);
                                 VsWriter.WriteString(convtime.ToString());
                                 break;
                             default:
-                                VsWriter.WriteString(VTime.ToString());
+                                VsWriter.WriteString(VTime);
                                 break;
                         }
                         VsWriter.WriteEndElement();
                       
                         VsWriter.WriteStartElement("", "TimeUTC", "");
-                        switch ((int)Vpd.Par)
+                        switch (Vpd.Par)
                         {
-                            case 41:
-                            case 42:
-                            case 43:
-                            case 59:
-                            case 60:
-                            case 61:
+                            case ViridiaParCodes.EmeParCode.NBP_S_PAR:
+                            case ViridiaParCodes.EmeParCode.NBP_D_PAR:
+                            case ViridiaParCodes.EmeParCode.NBP_M_PAR:
+                            case ViridiaParCodes.EmeParCode.ART_S_PAR:
+                            case ViridiaParCodes.EmeParCode.ART_D_PAR:
+                            case ViridiaParCodes.EmeParCode.ART_M_PAR:
                                 DateTime fragment = ParDateTime(Convert.ToInt32(VTimeUTC));
                                 DateTime pardt = ParDateTime(Vpd.ParTime);
                                 DateTime convtime = new DateTime(fragment.Year, fragment.Month, fragment.Day, pardt.Hour, pardt.Minute, pardt.Second);
                                 VsWriter.WriteString(GetUTCTime(convtime).ToString());
                                 break;
                             default:
-                                VsWriter.WriteString(VTimeUTC.ToString());
+                                VsWriter.WriteString(VTimeUTC);
                                 break;
                         }
                         VsWriter.WriteEndElement();
 
                         VsWriter.WriteStartElement("", "Value", "");
                         ParLabel = string.Empty;
-                        VsWriter.WriteAttributeString("", "UOM", "", vpc.EmeParCodeUom[(int)Vpd.Par]);
+                        VsWriter.WriteAttributeString("", "UOM", "", VParCodes.EmeParCodeUom[(int)Vpd.Par]);
                         VsWriter.WriteAttributeString("", "Q", "", "");
                         if (Vpd.ParValue == 8388607.0f || Vpd.ParValue == -32768.0f)
                             VsWriter.WriteString("NODATA");
                         else if (Vpd.Par == ViridiaParCodes.EmeParCode.DIAGNOSTIC_RHYTHM_PAR)
                         {
                             ViridiaParCodes.RhythmCodes rc = (ViridiaParCodes.RhythmCodes)Vpd.ParValue;
-                            ParLabel=vpc.GetRhythmLabel(rc);
+                            ParLabel=VParCodes.GetRhythmLabel(rc);
                             VsWriter.WriteString(ParLabel);
                         }
                         else if (Vpd.Par == ViridiaParCodes.EmeParCode.BIRTHWEIGHT_PAR)
