@@ -10,9 +10,7 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
-using StpToXml;
 
-// ReSharper disable once CheckNamespace
 namespace StpToXml
 {
     public class PIICIXWaveform
@@ -492,11 +490,11 @@ namespace StpToXml
             xtw.WriteStartDocument();
 
             var asm = Assembly.GetExecutingAssembly();
-            var n = asm.GetName();
+            var assemblyName = asm.GetName();
 
             if (!IsJSON)
             {
-                var fileHeader = "BedMasterEx StpToolkit Converter Version " + n.Version.Major + "." + n.Version.Minor;
+                var fileHeader = "BedMasterEx StpToolkit Converter Version " + assemblyName.Version.Major + "." + assemblyName.Version.Minor;
                 xtw.WriteComment(fileHeader);
                 xtw.WriteStartElement("", "BedMasterEx", "");
             }
@@ -504,19 +502,19 @@ namespace StpToXml
             {
                 xtw.WriteStartElement("", "BedMasterEx", "");
                 xtw.WriteAttributeString("", "xmlns:json", "", "http://james.newtonking.com/projects/json");
-                xtw.WriteAttributeString("", "Version", "", n.Version.Major + "." + n.Version.Minor);
+                xtw.WriteAttributeString("", "Version", "", assemblyName.Version.Major + "." + assemblyName.Version.Minor);
             }
 
             var filenoext = Path.GetFileName(filename);
             var ext = Path.GetExtension(filenoext);
             filenoext = filenoext.Substring(0, filenoext.Length - ext.Length);
             var parts = filenoext.Split('_');
-            var a = parts[0];
-            var b = "";
+            var unit = parts[0];
+            var bed = "";
             if (parts.Length >= 2)
-                b = parts[1];
-            parts = b.Split('-');
-            b = parts[0];
+                bed = parts[1];
+            parts = bed.Split('-');
+            bed = parts[0];
             var fi = new FileInfo(filename);
 
             xtw.WriteStartElement("", "FileInfo", "");
@@ -541,10 +539,10 @@ namespace StpToXml
             if (!BlankHipa)
             {
                 xtw.WriteStartElement("", "Unit", "");
-                xtw.WriteString(a);
+                xtw.WriteString(unit);
                 xtw.WriteEndElement(); // Unit
                 xtw.WriteStartElement("", "Bed", "");
-                xtw.WriteString(b);
+                xtw.WriteString(bed);
                 xtw.WriteEndElement(); // Bed
             }
 
@@ -1060,7 +1058,6 @@ namespace StpToXml
                 return;
             }
             var parData = (WDeviceData.ViridiaParData)ParArray[0];
-            var vParCodes = new WDeviceData.ViridiaParCodes();
 
             if (!BlankHipa && PollDatabase)
             {
@@ -1117,21 +1114,21 @@ namespace StpToXml
                 VsWriter.WriteStartElement("", "VitalSign", "");
                 if (IsJSON) VsWriter.WriteAttributeString("", "json:Array", "", "true");
                 VsWriter.WriteStartElement("", "Parameter", "");
-                VsWriter.WriteString(vParCodes.EmeParCodeString[(int)parData.Par]);
+                VsWriter.WriteString(VParCodes.EmeParCodeString[(int)parData.Par]);
                 VsWriter.WriteEndElement(); // Par
 
                 VsWriter.WriteStartElement("", "BpChannel", "");
                 VsWriter.WriteEndElement(); // BpChannel
 
                 VsWriter.WriteStartElement("", "Time", "");
-                switch ((int)parData.Par)
+                switch (parData.Par)
                 {
-                    case 0x29: // NIBPs
-                    case 0x2A: //NIBPd
-                    case 0x2B: //NIBPm
-                    case 0x3B: //ARTs
-                    case 0x3C: //ARTd
-                    case 0x3D: //ARTm
+                    case WDeviceData.ViridiaParCodes.EmeParCode.NBP_S_PAR:
+                    case WDeviceData.ViridiaParCodes.EmeParCode.NBP_D_PAR:
+                    case WDeviceData.ViridiaParCodes.EmeParCode.NBP_M_PAR:
+                    case WDeviceData.ViridiaParCodes.EmeParCode.ART_S_PAR:
+                    case WDeviceData.ViridiaParCodes.EmeParCode.ART_D_PAR:
+                    case WDeviceData.ViridiaParCodes.EmeParCode.ART_M_PAR:
                         var eT = DateTime.Parse(LastVitalsTime);
                         var dT = ParDateTime(parData.ParTime);
                         var newTime = new DateTime(eT.Year, eT.Month, eT.Day, dT.Hour, dT.Minute, dT.Second);
@@ -1144,14 +1141,14 @@ namespace StpToXml
                 VsWriter.WriteEndElement(); // Time
 
                 VsWriter.WriteStartElement("", "TimeUTC", "");
-                switch ((int)parData.Par)
+                switch (parData.Par)
                 {
-                    case 0x29: // NIBPs
-                    case 0x2A: //NIBPd
-                    case 0x2B: //NIBPm
-                    case 0x3B: //ARTs
-                    case 0x3C: //ARTd
-                    case 0x3D: //ARTm
+                    case WDeviceData.ViridiaParCodes.EmeParCode.NBP_S_PAR:
+                    case WDeviceData.ViridiaParCodes.EmeParCode.NBP_D_PAR:
+                    case WDeviceData.ViridiaParCodes.EmeParCode.NBP_M_PAR:
+                    case WDeviceData.ViridiaParCodes.EmeParCode.ART_S_PAR:
+                    case WDeviceData.ViridiaParCodes.EmeParCode.ART_D_PAR:
+                    case WDeviceData.ViridiaParCodes.EmeParCode.ART_M_PAR:
                         var eT = ParDateTime(Convert.ToInt32(LastVitalsTimeUTC));
                         var dT = ParDateTime(parData.ParTime);
                         var newTime = new DateTime(eT.Year, eT.Month, eT.Day, dT.Hour, dT.Minute, dT.Second);
@@ -1170,7 +1167,7 @@ namespace StpToXml
                 if (parData.Par == WDeviceData.ViridiaParCodes.EmeParCode.RhyhtmcodeParCode)
                 {
                     var enumRhythmCode = (WDeviceData.ViridiaParCodes.RhythmCodes)((int)parData.ParValue);
-                    valueString = vParCodes.GetRhythmLabel(enumRhythmCode);
+                    valueString = VParCodes.GetRhythmLabel(enumRhythmCode);
                 }
                 else
                     valueString = parData.Par == WDeviceData.ViridiaParCodes.EmeParCode.GcsEmeParCode
@@ -1178,7 +1175,7 @@ namespace StpToXml
                         : VParCodes.GetValue(parData.Par,
                             parData.ParValue);
 
-                VsWriter.WriteAttributeString("", "UOM", "", vParCodes.EmeParCodeUom[(int)parData.Par]); // Unit Of Measure
+                VsWriter.WriteAttributeString("", "UOM", "", VParCodes.EmeParCodeUom[(int)parData.Par]); // Unit Of Measure
 
                 VsWriter.WriteAttributeString("", "Q", "", ""); // Qualifier
                 if ((parData.ParValue == 8388607) || (parData.ParValue == NODATA))
@@ -1213,8 +1210,6 @@ namespace StpToXml
             ImportParArray = (ArrayList)formatter.Deserialize(memStream);
 
 
-            var vParCodes = new WDeviceData.ViridiaParCodes();
-
             VsWriter.WriteStartElement("", "ImportedData", "");
             if (IsJSON) VsWriter.WriteAttributeString("", "json:Array", "", "true");
 
@@ -1235,7 +1230,7 @@ namespace StpToXml
                     VsWriter.WriteStartElement("", "VitalSign", "");
                     if (IsJSON) VsWriter.WriteAttributeString("", "json:Array", "", "true");
                     VsWriter.WriteStartElement("", "Parameter", "");
-                    VsWriter.WriteString(vParCodes.EmeParCodeString[(int)parData.Par]);
+                    VsWriter.WriteString(VParCodes.EmeParCodeString[(int)parData.Par]);
                     VsWriter.WriteEndElement(); // Par
 
                     VsWriter.WriteStartElement("", "BpChannel", "");
@@ -1256,7 +1251,7 @@ namespace StpToXml
                     if (parData.Par == WDeviceData.ViridiaParCodes.EmeParCode.RhyhtmcodeParCode)
                     {
                         var enumRhythmCode = (WDeviceData.ViridiaParCodes.RhythmCodes)((int)parData.ParValue);
-                        valueString = vParCodes.GetRhythmLabel(enumRhythmCode);
+                        valueString = VParCodes.GetRhythmLabel(enumRhythmCode);
                     }
                     else
                         valueString = parData.Par == WDeviceData.ViridiaParCodes.EmeParCode.GcsEmeParCode
@@ -1264,7 +1259,7 @@ namespace StpToXml
                             : VParCodes.GetValue(parData.Par,
                                 parData.ParValue);
 
-                    VsWriter.WriteAttributeString("", "UOM", "", vParCodes.EmeParCodeUom[(int)parData.Par]);
+                    VsWriter.WriteAttributeString("", "UOM", "", VParCodes.EmeParCodeUom[(int)parData.Par]);
 
                     if ((parData.ParValue == 8388607) || (parData.ParValue == NODATA))
                         VsWriter.WriteString("NODATA");
