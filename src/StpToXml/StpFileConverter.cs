@@ -608,7 +608,7 @@ namespace StpToXml
                 {
                     inflater.Reset();
                     inflater.SetInput(inBuffer);
-                    int ret = inflater.Inflate(outbuf);
+                    inflater.Inflate(outbuf);
                 }
                 catch (Exception)
                 {
@@ -715,8 +715,8 @@ namespace StpToXml
 
             LoadArguments(args);
 
-            Assembly SpreadSheet = Assembly.GetExecutingAssembly();
-            AssemblyName objAssemblyName = SpreadSheet.GetName();
+            Assembly assembly = Assembly.GetExecutingAssembly();
+            AssemblyName objAssemblyName = assembly.GetName();
             System.Console.WriteLine("StpToolkit Version {0}.{1}", objAssemblyName.Version.Major, objAssemblyName.Version.Minor);
             System.Console.WriteLine("");
 
@@ -939,7 +939,7 @@ namespace StpToXml
                     {
                         inflater.Reset();
                         inflater.SetInput(inBuffer);
-                        int ret = inflater.Inflate(outbuf);
+                        inflater.Inflate(outbuf);
                     }
                     catch (Exception)
                     {
@@ -1348,7 +1348,7 @@ namespace StpToXml
 
             inflater.Reset();
             inflater.SetInput(inBuffer);
-            int ret = inflater.Inflate(outbuf);
+            inflater.Inflate(outbuf);
 
             if (inflater.TotalOut > 64) // ignore small blocks
             {
@@ -1375,14 +1375,14 @@ namespace StpToXml
                 {
                     string file = Path.GetFileName(Stpfile);
                     string[] parts = file.Split('-');
-                    string fileExt = string.Empty;
+                    string unitBed = string.Empty;
                     for (int i = 0; i < parts.Length - 1; i++)
                     {
-                        fileExt += parts[i] + "-";
+                        unitBed += parts[i] + "-";
                     }
-                    fileExt = fileExt.Substring(0, fileExt.Length - 1);
+                    unitBed = unitBed.Substring(0, unitBed.Length - 1);
 
-                    bed = fileExt.Split('_')[1];
+                    bed = unitBed.Split('_')[1];
                 }
                 catch (Exception)
                 {
@@ -1393,14 +1393,14 @@ namespace StpToXml
                 {
                     string file = Path.GetFileName(Stpfile);
                     string[] parts = file.Split('-');
-                    string fileExt = string.Empty;
+                    string unitBed = string.Empty;
                     for (int i = 0; i < parts.Length - 1; i++)
                     {
-                        fileExt += parts[i] + "-";
+                        unitBed += parts[i] + "-";
                     }
-                    fileExt = fileExt.Substring(0, fileExt.Length - 1);
+                    unitBed = unitBed.Substring(0, unitBed.Length - 1);
 
-                    unit = fileExt.Split('_')[0];
+                    unit = unitBed.Split('_')[0];
                 }
                 catch (Exception)
                 {
@@ -1470,9 +1470,7 @@ namespace StpToXml
         {
             DateTime dt = new DateTime(1970, 1, 1, 0, 0, 0, 0);
 
-            dt = dt.AddSeconds((double)unixTime);
-
-            string loc = dt.ToLocalTime().ToString();
+            dt = dt.AddSeconds(unixTime);
             return dt.ToLocalTime();
         }
 
